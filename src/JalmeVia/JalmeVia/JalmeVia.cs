@@ -746,6 +746,7 @@ namespace JalmeVia
                     case "tilesize":
                         this.tileSize = 75;
                         Int32.TryParse(opt2, out this.tileSize);
+                        this.customTileSize = true;
                         break;
                     case "boxhover":
                         hoverboxLayout = (opt2 == "1");
@@ -1813,28 +1814,7 @@ namespace JalmeVia
                                                     string iconUrl = "";
                                                     try
                                                     {
-                                                        if (hasIconField && item2[this.iconColumn] != null)
-                                                        {
-                                                            iconUrl = item2[this.iconColumn].ToString();
-                                                            int p1 = iconUrl.IndexOf(",");
-                                                            if (p1 >= 0)
-                                                            {
-                                                                iconUrl = iconUrl.Substring(0, p1);
-                                                            }
-                                                        }
-                                                        else if (this.hasAttachField)
-                                                        {
-                                                            foreach (String attachment in item2.Attachments)
-                                                            {
-                                                                iconUrl = item2.Attachments.UrlPrefix + attachment;
-                                                                break;
-                                                            }
-                                                        }
-
-                                                        if (String.IsNullOrEmpty(iconUrl))
-                                                        {
-                                                            iconUrl = this.defaultIcon;
-                                                        }
+                                                        iconUrl = this.GetIconUrl(item2);
 
                                                         iconUrl = "<img class=AEIcon src='" + iconUrl + "'>";
                                                     }
@@ -1956,146 +1936,11 @@ namespace JalmeVia
                                             }
                                             if (this.selectedFolder == "" || this.selectedFolder == folder.Name)
                                             {
-                                                bool visible = true;
+                                                bool visible = this.IsInAudience(folder);
 
                                                 if (this.trace)
                                                     this.dmp += "...processing";
                                                 folderId += 1;
-
-                                                if (this.hasGroupField && folder[this.groupColumn] != null)
-                                                {
-                                                    string groupValue = folder[this.groupColumn].ToString();
-                                                    if (this.trace)
-                                                    {
-                                                        this.dmp += "<br>Folder Group=" + groupValue;
-                                                    }
-
-                                                    visible = false;
-                                                    try
-                                                    {
-                                                        SPFieldUserValueCollection groupCollection = new SPFieldUserValueCollection(myWeb, groupValue);
-
-                                                        for (int i = 0; i < groupCollection.Count; i++)
-                                                        {
-                                                            SPFieldUserValue thisGroupMember = groupCollection[i] as SPFieldUserValue;
-
-                                                            if (this.trace)
-                                                            {
-                                                                dmp += "<br>checking " + thisGroupMember.ToString();
-                                                            }
-
-                                                            if (thisGroupMember.User == null)  // maybe an SP Group
-                                                            {
-                                                                if (this.trace)
-                                                                {
-                                                                    dmp += " ..is SP group with ID=" + thisGroupMember.LookupId;
-                                                                }
-                                                                SPGroup group = myWeb.SiteGroups.GetByID(thisGroupMember.LookupId);
-
-                                                                visible = myWeb.IsCurrentUserMemberOfGroup(group.ID);
-                                                                if (this.trace)
-                                                                {
-                                                                    dmp += " .. " + visible;
-                                                                }
-
-                                                                if (visible)
-                                                                {
-                                                                    break;
-                                                                }
-                                                            }
-                                                            else if (thisGroupMember.User.IsDomainGroup)
-                                                            {
-                                                                if (this.trace)
-                                                                    this.dmp += "..is domain group:";
-
-                                                                bool reachedMaxCount;
-                                                                foreach (SPPrincipalInfo principal in SPUtility.GetPrincipalsInGroup(myWeb, thisGroupMember.User.LoginName, 999, out reachedMaxCount))
-                                                                {
-                                                                    if (principal.PrincipalType == SPPrincipalType.SecurityGroup)
-                                                                    {
-                                                                        try
-                                                                        {
-                                                                            if (this.trace)
-                                                                            {
-                                                                                dmp += "<br>- " + principal.DisplayName + "; " + principal.LoginName + " ..resolving AD group";
-                                                                            }
-
-                                                                            foreach (SPPrincipalInfo principal2 in SPUtility.GetPrincipalsInGroup(myWeb, principal.LoginName, 999, out reachedMaxCount))
-                                                                            {
-                                                                                string l = principal2.LoginName;
-
-                                                                                if (this.trace)
-                                                                                {
-                                                                                    dmp += "<br>&nbsp;&nbsp;- " + principal2.DisplayName + "; " + l;
-                                                                                }
-
-                                                                                if (l.StartsWith("i:"))
-                                                                                    l = l.Substring(2);
-
-                                                                                if (userName == l)
-                                                                                {
-                                                                                    if (this.trace)
-                                                                                        this.dmp += " ..<b>AD group passed</b>";
-                                                                                    visible = true;
-                                                                                    break;
-                                                                                }
-                                                                            }
-                                                                            if (visible)
-                                                                                break;
-                                                                        }
-                                                                        catch (Exception gEx)
-                                                                        {
-                                                                            this.lit += "<br>Resolve Error:" + gEx.Message;
-                                                                        }
-                                                                    }
-                                                                    else
-                                                                    {
-                                                                        string l = principal.LoginName;
-
-                                                                        if (this.trace)
-                                                                        {
-                                                                            dmp += "<br>- " + principal.DisplayName + "; " + l;
-                                                                        }
-
-                                                                        if (l.StartsWith("i:"))
-                                                                            l = l.Substring(2);
-
-                                                                        if (userName.ToLower() == l.ToLower())
-                                                                        {
-                                                                            if (this.trace)
-                                                                                this.dmp += " ..<b>AD group passed</b>";
-                                                                            visible = true;
-                                                                            break;
-                                                                        }
-                                                                    }
-                                                                }
-
-                                                            }
-                                                            else
-                                                            {
-                                                                string l = thisGroupMember.User.LoginName;
-                                                                if (this.trace)
-                                                                    this.dmp += "..is user:" + l;
-                                                                if (l.StartsWith("i:"))
-                                                                    l = l.Substring(2);
-
-                                                                if (userName.ToLower() == l.ToLower())
-                                                                {
-                                                                    if (this.trace)
-                                                                        this.dmp += " ..<b>user passed</b>";
-                                                                    visible = true;
-                                                                    break;
-                                                                }
-                                                            }
-                                                        }
-                                                    }
-                                                    catch (Exception eGrp)
-                                                    {
-                                                        this.error += "<br>Folder Group column error:" + eGrp.Message;
-                                                        this.dmp += "<li>" + eGrp.StackTrace;
-                                                    }
-
-                                                }
 
                                                 if (visible && folder.Folder.ParentFolder.Name == internalListName)
                                                 {
@@ -2404,6 +2249,177 @@ namespace JalmeVia
                 this.dmp += "<li>Site not found:" + eSite.Message;
             }
 
+        }
+
+        private string GetIconUrl(SPListItem item2)
+        {
+            string iconUrl = "";
+            if (hasIconField && item2[this.iconColumn] != null)
+            {
+                iconUrl = item2[this.iconColumn].ToString();
+                int p1 = iconUrl.IndexOf(",");
+                if (p1 >= 0)
+                {
+                    iconUrl = iconUrl.Substring(0, p1);
+                }
+            }
+            else if (this.hasAttachField)
+            {
+                foreach (String attachment in item2.Attachments)
+                {
+                    iconUrl = item2.Attachments.UrlPrefix + attachment;
+                    break;
+                }
+            }
+
+            if (String.IsNullOrEmpty(iconUrl))
+            {
+                iconUrl = this.defaultIcon;
+            }
+
+            return iconUrl;
+        }
+
+        private bool IsInAudience(SPListItem item)
+        {
+            bool visible = true;
+
+            if (this.hasGroupField && item[this.groupColumn] != null)
+            {
+                string groupValue = item[this.groupColumn].ToString();
+                if (this.trace)
+                {
+                    this.dmp += "<br>Folder Group=" + groupValue;
+                }
+
+                visible = false;
+                try
+                {
+                    SPFieldUserValueCollection groupCollection = new SPFieldUserValueCollection(myWeb, groupValue);
+
+                    for (int i = 0; i < groupCollection.Count; i++)
+                    {
+                        SPFieldUserValue thisGroupMember = groupCollection[i] as SPFieldUserValue;
+
+                        if (this.trace)
+                        {
+                            dmp += "<br>checking " + thisGroupMember.ToString();
+                        }
+
+                        if (thisGroupMember.User == null)  // maybe an SP Group
+                        {
+                            if (this.trace)
+                            {
+                                dmp += " ..is SP group with ID=" + thisGroupMember.LookupId;
+                            }
+                            SPGroup group = myWeb.SiteGroups.GetByID(thisGroupMember.LookupId);
+
+                            visible = myWeb.IsCurrentUserMemberOfGroup(group.ID);
+                            if (this.trace)
+                            {
+                                dmp += " .. " + visible;
+                            }
+
+                            if (visible)
+                            {
+                                break;
+                            }
+                        }
+                        else if (thisGroupMember.User.IsDomainGroup)
+                        {
+                            if (this.trace)
+                                this.dmp += "..is domain group:";
+
+                            bool reachedMaxCount;
+                            foreach (SPPrincipalInfo principal in SPUtility.GetPrincipalsInGroup(myWeb, thisGroupMember.User.LoginName, 999, out reachedMaxCount))
+                            {
+                                if (principal.PrincipalType == SPPrincipalType.SecurityGroup)
+                                {
+                                    try
+                                    {
+                                        if (this.trace)
+                                        {
+                                            dmp += "<br>- " + principal.DisplayName + "; " + principal.LoginName + " ..resolving AD group";
+                                        }
+
+                                        foreach (SPPrincipalInfo principal2 in SPUtility.GetPrincipalsInGroup(myWeb, principal.LoginName, 999, out reachedMaxCount))
+                                        {
+                                            string l = principal2.LoginName;
+
+                                            if (this.trace)
+                                            {
+                                                dmp += "<br>&nbsp;&nbsp;- " + principal2.DisplayName + "; " + l;
+                                            }
+
+                                            if (l.StartsWith("i:"))
+                                                l = l.Substring(2);
+
+                                            if (userName == l)
+                                            {
+                                                if (this.trace)
+                                                    this.dmp += " ..<b>AD group passed</b>";
+                                                visible = true;
+                                                break;
+                                            }
+                                        }
+                                        if (visible)
+                                            break;
+                                    }
+                                    catch (Exception gEx)
+                                    {
+                                        this.lit += "<br>Resolve Error:" + gEx.Message;
+                                    }
+                                }
+                                else
+                                {
+                                    string l = principal.LoginName;
+
+                                    if (this.trace)
+                                    {
+                                        dmp += "<br>- " + principal.DisplayName + "; " + l;
+                                    }
+
+                                    if (l.StartsWith("i:"))
+                                        l = l.Substring(2);
+
+                                    if (userName.ToLower() == l.ToLower())
+                                    {
+                                        if (this.trace)
+                                            this.dmp += " ..<b>AD group passed</b>";
+                                        visible = true;
+                                        break;
+                                    }
+                                }
+                            }
+
+                        }
+                        else
+                        {
+                            string l = thisGroupMember.User.LoginName;
+                            if (this.trace)
+                                this.dmp += "..is user:" + l;
+                            if (l.StartsWith("i:"))
+                                l = l.Substring(2);
+
+                            if (userName.ToLower() == l.ToLower())
+                            {
+                                if (this.trace)
+                                    this.dmp += " ..<b>user passed</b>";
+                                visible = true;
+                                break;
+                            }
+                        }
+                    }
+                }
+                catch (Exception eGrp)
+                {
+                    this.error += "<br>Folder Group column error:" + eGrp.Message;
+                    this.dmp += "<li>" + eGrp.StackTrace;
+                }
+
+            }
+
+            return visible;
         }
 
         protected override void RenderContents(HtmlTextWriter writer)
