@@ -1501,7 +1501,7 @@ namespace JalmeVia
                         {
                             items = this.myList.Folders;
                         }
-                        else if (this.hierarchy == Hierarchies.Column && this.menuLayout == Layouts.Accordion)
+                        else if (this.hierarchy == Hierarchies.Column)
                         {
                             SPQuery query = new SPQuery();
                             query.Query = "<OrderBy><FieldRef Name='" + this.hierarchyColumn.Replace(" ", "_x0020_") + "' Ascending='TRUE' /></OrderBy>";
