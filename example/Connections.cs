@@ -11,11 +11,15 @@ namespace Example
     public class FilterValuesAdapter : IFilterValues
     {
         private readonly ITransformableFilterValues provider;
-        private string parameterName = "Filter Value 1";
+        private readonly int parameter;
+        private string parameterName;
 
-        public FilterValuesAdapter(ITransformableFilterValues provider)
+        // parameter: the consumer's parameter this connection fills, 1 for "Filter Value {1}"
+        public FilterValuesAdapter(ITransformableFilterValues provider, int parameter)
         {
             this.provider = provider;
+            this.parameter = parameter;
+            this.parameterName = "Filter Value " + parameter;
         }
 
         public string ParameterName
@@ -28,12 +32,12 @@ namespace Example
             get { return provider.ParameterValues; }
         }
 
-        // The consumer offers its parameters; the connection uses the first.
+        // The consumer offers its parameters; the connection uses the one it was made for.
         public void SetConsumerParameters(ReadOnlyCollection<ConsumerParameter> parameters)
         {
-            if (parameters != null && parameters.Count > 0)
+            if (parameters != null && parameters.Count >= parameter)
             {
-                parameterName = parameters[0].Name;
+                parameterName = parameters[parameter - 1].Name;
             }
         }
     }

@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using Xunit;
+
+namespace JalmeVia.Tests
+{
+    // the example host, the SharePoint stand-in and the trial / licence check
+    [Collection("Site")]
+    public class HostTests
+    {
+        private readonly Site site;
+
+        public HostTests(Site site)
+        {
+            this.site = site;
+        }
+
+        [Fact]
+        public void FreshInstallShowsTheListDuringTheTrialAndKeepsTheInstallDate()
+        {
+            string stored = Path.Combine(this.site.Dir, "App_Data/Default.nav.personalization");
+            File.Delete(stored);
+
+            string part = this.site.Part("Default.aspx?list=Links&menu=List");
+
+            Assert.Contains("<a class=AELinkUrl href=\"https://travel.contoso.com/\">Travel Booking</a>", part);
+            Assert.DoesNotContain("Evaluation", part);
+            Assert.Contains("InstallDate=" + DateTime.Now.ToString("yyyy-MM-dd"), File.ReadAllText(stored));
+        }
+
+        [Fact]
+        public void TrialExpiresThirtyDaysAfterTheInstallDate()
+        {
+            this.site.WithPersonalization("InstallDate=" + DateTime.Now.AddDays(-31).ToString("o"), () =>
+            {
+                string part = this.site.Part("Default.aspx?list=Links&menu=List");
+
+                Assert.Contains("30 day Evaluation period has expired!", part);
+                Assert.DoesNotContain("contoso.com", part);
+            });
+        }
+
+        [Fact]
+        public void InvalidLicenseKeyShowsNoLinks()
+        {
+            this.site.WithPersonalization("InstallDate=" + DateTime.Now.ToString("o") + "\nLicenseKey=AENA-2-100-28200-1-5", () =>
+            {
+                string part = this.site.Part("Default.aspx?list=Links&menu=List");
+
+                Assert.Contains("Invalid License Key", part);
+                Assert.DoesNotContain("contoso.com", part);
+            });
+        }
+
+        [Fact]
+        public void ToolPaneShowsTheEditorWithVersionAndTrialDaysLeft()
+        {
+            string page = this.site.Get("Default.aspx?list=Links&menu=List&toolpane=1");
+
+            Assert.Contains("Version 1.2.26", page);
+            Assert.Contains("30 day Evaluation period: 30 days left", page);
+        }
+
+        [Fact]
+        public void UnknownListAndTraceAreShown()
+        {
+            string part = this.site.Part("Default.aspx?list=NoSuchList&AEtrace=1");
+
+            Assert.Contains("Sharepoint List not found:NoSuchList", part);
+            Assert.Contains("<li><b>CreateChildControls</b>", part);
+        }
+    }
+}
