@@ -179,6 +179,7 @@ namespace Microsoft.SharePoint
             Implicit("URL Path", "FileRef", SPFieldType.Lookup);
             Implicit("Path", "FileDirRef", SPFieldType.Lookup);
             Implicit("Item Type", "FSObjType", SPFieldType.Lookup);
+            Implicit("Name", "FileLeafRef", SPFieldType.Text);
             if (!list.IsLibrary)
             {
                 Implicit("Attachments", "Attachments", SPFieldType.Attachments);
@@ -418,6 +419,8 @@ namespace Microsoft.SharePoint
                     return Content.Join(server, Dir == "" ? list.Url : list.Url + "/" + Dir);
                 case "FSObjType":
                     return IsFolder ? "1" : "0";
+                case "FileLeafRef":
+                    return Name;
                 case "Attachments":
                     return el.Element("Attachment") != null ? "1" : "0";
                 case "Author":

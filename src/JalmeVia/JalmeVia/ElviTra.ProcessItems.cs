@@ -335,7 +335,7 @@ namespace JalmeVia
                         break;
                     case Layouts.Template:
                         this.lit += this.menuTemplate.Replace("{title}", title).Replace("{url}", href).Replace("{target}", string.IsNullOrEmpty(targetName) ? "_self" : targetName)
-                            .Replace("{icon}", icon).Replace("{faicon}", "<i class='fa " + icon + "'></i>").Replace("{color}", color).Replace("{notes}", notes)
+                            .Replace("{icon}", icon).Replace("{faicon}", iconHtml).Replace("{color}", color).Replace("{notes}", notes)
                             .Replace("{tooltip}", tooltip).Replace("{id}", item.ID.ToString());
                         break;
                 }
