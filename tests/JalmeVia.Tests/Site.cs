@@ -40,10 +40,10 @@ namespace JalmeVia.Tests
             return this.host.Process(pageAndQuery, null);
         }
 
-        // posts the hidden fields of a page back, with the event target and argument
-        public string PostBack(string pageAndQuery, string page, string eventTarget, string eventArgument)
+        // posts the hidden fields of a page back, with the event target and argument and more urlencoded fields
+        public string PostBack(string pageAndQuery, string page, string eventTarget, string eventArgument, string fields = "")
         {
-            string form = "__EVENTTARGET=" + HttpUtility.UrlEncode(eventTarget) + "&__EVENTARGUMENT=" + HttpUtility.UrlEncode(eventArgument);
+            string form = fields + "&__EVENTTARGET=" + HttpUtility.UrlEncode(eventTarget) + "&__EVENTARGUMENT=" + HttpUtility.UrlEncode(eventArgument);
             foreach (Match m in Regex.Matches(page, "<input type=\"hidden\" name=\"(__VIEWSTATE[^\"]*|__EVENTVALIDATION)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
             {
                 form += "&" + m.Groups[1].Value + "=" + HttpUtility.UrlEncode(HttpUtility.HtmlDecode(m.Groups[2].Value));
