@@ -69,5 +69,32 @@ namespace JalmeVia.Tests
             Assert.Contains("Sharepoint List not found:NoSuchList", part);
             Assert.Contains("<li><b>CreateChildControls</b>", part);
         }
+
+        [Fact]
+        public void OtherWebsListIsFoundByNameAndByUrl()
+        {
+            Assert.Contains(">Payslips</a>", this.site.Part("Default.aspx?list=Links&menu=List&site=hr"));
+            Assert.Contains(">Payslips</a>", this.site.Part("Default.aspx?list=Links&menu=List&site=http://intranet/hr"));
+        }
+
+        [Fact]
+        public void HeaderNamesTheCurrentUserFromTheUserInformationList()
+        {
+            Assert.Contains(">Hello Alice Martin</td>", this.site.Part("Default.aspx?list=Links&menu=List&header=" + Uri.EscapeDataString("Hello {firstname} {lastname}")));
+        }
+
+        [Fact]
+        public void AddNewLinkBarShowsToTheListsAuthorsOnly()
+        {
+            string query = "Default.aspx?list=Links&menu=List&edit=yes";
+            Assert.DoesNotContain("Add new link", this.site.Part(query));
+
+            this.site.AsUser("CONTOSO\\bob", () =>
+            {
+                string part = this.site.Part(query);
+                Assert.Contains("url:'http://intranet/Lists/Links/NewForm.aspx', title:'New Link'", part);
+                Assert.Contains(">Edit list</a>", part);
+            });
+        }
     }
 }
