@@ -132,5 +132,15 @@ namespace JalmeVia.Tests
             part = this.site.Part("Default.aspx?list=Links&menu=Vertical&footer=" + Uri.EscapeDataString("/target=main"));
             Assert.Contains("href=\"" + Travel + "\" target='main'", part);
         }
+
+        [Fact]
+        public void ViewNameShowsThatViewsItemsInItsOrder()
+        {
+            string part = this.site.Part("Default.aspx?list=Links&menu=Grid&viewname=Favourites");
+
+            Assert.Equal(3, Site.Count(part, "<a class=AELinkUrl"));
+            Assert.True(part.IndexOf(">IT Helpdesk</a>") < part.IndexOf(">Outlook on the Web</a>"), part);
+            Assert.DoesNotContain(">Contoso Website</a>", part);
+        }
     }
 }
