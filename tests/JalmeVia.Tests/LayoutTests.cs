@@ -18,8 +18,8 @@ namespace JalmeVia.Tests
         }
 
         [Theory]
-        [InlineData("List", "<tr class='aehilite\\w+'><td class=AELinkBullet valign=top style=''>&bull;</td><td class=AELinkItem style='background:#107c10;'><a class=AELinkUrl href=\"https://travel.contoso.com/\">Travel Booking</a></td></tr>")]
-        [InlineData("Vertical", "<tr class='aehilite\\w+'><td class=AELinkItem style='background:#107c10;'><a class=AELinkUrl href=\"https://travel.contoso.com/\">Travel Booking</a></td></tr>")]
+        [InlineData("List", "<tr class='aehilite\\w+'><td class=AELinkBullet valign=top style=''>&bull;</td><td class='AELinkItem' style='background:#107c10;'><a class=AELinkUrl href=\"https://travel.contoso.com/\">Travel Booking</a></td></tr>")]
+        [InlineData("Vertical", "<tr class='aehilite\\w+'><td class='AELinkItem' style='background:#107c10;'><a class=AELinkUrl href=\"https://travel.contoso.com/\">Travel Booking</a></td></tr>")]
         [InlineData("Horizontal", "<td class='AELinkItem aehilite\\w+' style='background:#107c10;'><a class=AELinkUrl href=\"https://travel.contoso.com/\">Travel Booking</a></td><td")]
         [InlineData("Grid", "<td class='AELinkItem aehilite\\w+' style='background:#107c10;'><a class=AELinkUrl href=\"https://travel.contoso.com/\">Travel Booking</a></td></tr><tr><td")]
         [InlineData("DropdownBox", "<option value=\"https://travel.contoso.com/\">Travel Booking</option>")]

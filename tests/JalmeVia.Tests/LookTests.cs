@@ -111,9 +111,8 @@ namespace JalmeVia.Tests
         {
             string part = this.site.Part("Default.aspx?list=Links&menu=Vertical&curly=1&options=indentfolders=1|indent=20|editlinks=1");
 
-            Assert.Contains("<tr class='aehilite", part);
-            Assert.Contains(" jqCorner'><td class=AELinkItem style='padding-left:20px;'><a class=AELinkUrl href=\"http://intranet/products/Pages/Catalogue.aspx\">", part);
-            Assert.Contains(" jqCorner'><td class=AELinkItem style='background:#107c10;'><a class=AELinkUrl href=\"https://travel.contoso.com/\">", part);
+            Assert.Contains("<td class='AELinkItem jqCorner' style='padding-left:20px;'><a class=AELinkUrl href=\"http://intranet/products/Pages/Catalogue.aspx\">", part);
+            Assert.Contains("<td class='AELinkItem jqCorner' style='background:#107c10;'><a class=AELinkUrl href=\"https://travel.contoso.com/\">", part);
             Assert.Contains("<a class=AELinkeditbutton href='http://intranet/Lists/Links/EditForm.aspx?ID=5&Source=/Default.aspx?list=Links", part);
             Assert.Contains("$('.jqCorner').corner('10px tr bl')", part);
         }

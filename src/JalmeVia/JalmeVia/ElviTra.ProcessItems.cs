@@ -287,15 +287,16 @@ namespace JalmeVia
                     css += "float:left;margin:0 10px 10px 0;";
 
                 string cs = (string.IsNullOrEmpty(this.cellStyle) ? " style='" : this.cellStyle + ";") + css + "'";
-                string hilite = this.hiliteClass + (this.curlyCorners ? " jqCorner" : "");
+                string curly = this.curlyCorners ? " jqCorner" : "";
+                string hilite = this.hiliteClass + curly;
 
                 switch (this.menuLayout)
                 {
                     case Layouts.List:
-                        this.lit += "<tr class='" + hilite + "'><td class=AELinkBullet valign=top style='" + this.bulletStyle + "'>" + this.BulletHtml() + "</td><td class=AELinkItem" + cs + ">" + link + "</td></tr>";
+                        this.lit += "<tr class='" + this.hiliteClass + "'><td class=AELinkBullet valign=top style='" + this.bulletStyle + "'>" + this.BulletHtml() + "</td><td class='AELinkItem" + curly + "'" + cs + ">" + link + "</td></tr>";
                         break;
                     case Layouts.Vertical:
-                        this.lit += "<tr class='" + hilite + "'><td class=AELinkItem" + cs + ">" + link + "</td></tr>";
+                        this.lit += "<tr class='" + this.hiliteClass + "'><td class='AELinkItem" + curly + "'" + cs + ">" + link + "</td></tr>";
                         break;
                     case Layouts.Horizontal:
                     case Layouts.Grid:
