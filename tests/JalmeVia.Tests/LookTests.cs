@@ -82,7 +82,7 @@ namespace JalmeVia.Tests
             string part = this.site.Part("Default.aspx?list=Links&menu=Tiles&options=" + Uri.EscapeDataString("tilesize=200|bgsize=contain|overlay=rgba(0,0,0,0.3)|corners=8"));
 
             Assert.Contains("width:200px;height:200px'><a href=\"https://www.contoso.com/\"", part);
-            Assert.Contains("background-size:contain;", part);
+            Assert.Contains("background-image:url('/_layouts/15/images/JalmeVia/globe.png');background-size:contain;", part);
             Assert.Contains("<div style='height:100%;background:rgba(0,0,0,0.3)'></div><div class=AELinkTitle>Contoso Website</div>", part);
             Assert.Contains("#AENAtile a:hover #AENAtileinner {transform:translate(0,-200px)", part);
             Assert.Contains(".AELinkImage {border-top-left-radius:8px", part);

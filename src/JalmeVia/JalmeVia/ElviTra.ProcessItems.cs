@@ -322,7 +322,7 @@ namespace JalmeVia
                         if (icon.Contains("/"))
                         {
                             image = "";
-                            imageStyle += "background-image:url(\"" + icon + "\");background-size:" + this.backgroundSize + ";background-position:center;background-repeat:no-repeat;";
+                            imageStyle += "background-image:url('" + icon + "');background-size:" + this.backgroundSize + ";background-position:center;background-repeat:no-repeat;";
                         }
                         if (!string.IsNullOrEmpty(this.overlay))
                             image = "<div style='height:100%;background:" + this.overlay + "'>" + image + "</div>";
