@@ -71,6 +71,37 @@ namespace JalmeVia.Tests
         }
 
         [Fact]
+        public void QueryValuesShowAsText()
+        {
+            string part = this.site.Part("Default.aspx?list=Links&menu=List&header=" + Uri.EscapeDataString("<i>Links</i>") + "&footer=" + Uri.EscapeDataString("<i>{count}</i>")
+                + "&menucss=" + Uri.EscapeDataString("font-family:'Segoe UI'") + "&itemcss=" + Uri.EscapeDataString("font-family:'Arial'") + "&hovercolor=" + Uri.EscapeDataString("red</style><i>"));
+            Assert.Contains("class=AELinkHeader>&lt;i&gt;Links&lt;/i&gt;</td>", part);
+            Assert.Contains("&lt;i&gt;9&lt;/i&gt;", part);
+            Assert.Contains("style='margin-bottom:5px;font-family:&#39;Segoe UI&#39;'", part);
+            Assert.Contains("style='font-family:&#39;Arial&#39;;'><a class=AELinkUrl", part);
+            Assert.Contains(".AELinkUrl:hover {color:red&lt;/style&gt;&lt;i&gt; !important}", part);
+            Assert.DoesNotContain("<i>", part);
+
+            Assert.Contains("Sharepoint View not found: &lt;i&gt;", this.site.Part("Default.aspx?list=Links&viewname=" + Uri.EscapeDataString("<i>")));
+            Assert.Contains("Sharepoint List not found:&lt;i&gt;", this.site.Part("Default.aspx?list=" + Uri.EscapeDataString("<i>")));
+            Assert.Contains("Site not found:&lt;i&gt;", this.site.Part("Default.aspx?list=Links&site=" + Uri.EscapeDataString("<i>")));
+        }
+
+        [Fact]
+        public void QuoteInThePageUrlStaysInsideScriptsAndLinks()
+        {
+            this.site.AsUser("CONTOSO\\bob", () =>
+            {
+                string part = this.site.Part("Default.aspx?list=Links&menu=Vertical&ifr=7&edit=yes&options=editlinks=1&header=Alice's");
+
+                Assert.Contains("location.href = '/Default.aspx?list=Links&menu=Vertical&ifr=7&edit=yes&options=editlinks=1&header=Alice\\u0027s';", part);
+                Assert.Contains("getElementById('AEIF_7').height=650;", part);
+                Assert.Contains("&header=Alice%27s'>", part);
+                Assert.Contains("%26header=Alice%27s');event.stopPropagation();", part);
+            });
+        }
+
+        [Fact]
         public void OtherWebsListIsFoundByNameAndByUrl()
         {
             Assert.Contains(">Payslips</a>", this.site.Part("Default.aspx?list=Links&menu=List&site=hr"));

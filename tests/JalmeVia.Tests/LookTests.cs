@@ -77,6 +77,23 @@ namespace JalmeVia.Tests
         }
 
         [Fact]
+        public void ItemTextShowsAsTextAndTemplateValuesAreNotReadAgain()
+        {
+            this.site.WithFile("App_Data/Content.xml", text => text.Replace(", IT Helpdesk<", ", IT \"Help\" &lt;Desk&gt;<").Replace("Open a ticket", "&lt;b&gt;Ticket")
+                .Replace("Monday to Friday", "&lt;ext. 2&gt; {24/7}").Replace(", Sales<", ", Sales \"EMEA\"<"), () =>
+            {
+                string tiles = this.site.Part("Default.aspx?list=Links&menu=Tiles");
+                Assert.Contains("<div class=AELinkTitle>IT &quot;Help&quot; &lt;Desk&gt;</div>", tiles);
+                Assert.Contains("<div class=AELinkNotes>Phone 4400, &lt;ext. 2&gt; {24/7} 7:30 to 18:00.</div>", tiles);
+
+                Assert.Contains("<div class=AELinkTip>&lt;b&gt;Ticket or follow one up</div>", this.Vertical("showtip=1"));
+                Assert.Contains(",title:'IT &quot;Help&quot; <Desk>'})\" title=\"&lt;b&gt;Ticket or follow one up\">IT &quot;Help&quot; &lt;Desk&gt;</a>", this.Vertical("popup=1"));
+                Assert.Contains("href=\"tel:Phone 4400, <ext. 2> {24/7} 7:30 to 18:00.\"", this.Vertical("targettemplate=tel:{Notes}"));
+                Assert.Contains("AELink_Sales &quot;EMEA&quot;')\">Sales &quot;EMEA&quot;</a>", this.site.Get("Connected.aspx?menu=Vertical&options=filters=Category"));
+            });
+        }
+
+        [Fact]
         public void TileSizeBackgroundOverlayAndCorners()
         {
             string part = this.site.Part("Default.aspx?list=Links&menu=Tiles&options=" + Uri.EscapeDataString("tilesize=200|bgsize=contain|overlay=rgba(0,0,0,0.3)|corners=8"));

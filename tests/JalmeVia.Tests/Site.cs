@@ -78,7 +78,7 @@ namespace JalmeVia.Tests
             this.WithFile("App_Data/Default.nav.personalization", text => lines, action);
         }
 
-        private void WithFile(string name, Func<string, string> change, Action action)
+        public void WithFile(string name, Func<string, string> change, Action action)
         {
             string path = Path.Combine(this.Dir, name);
             string old = File.Exists(path) ? File.ReadAllText(path) : null;

@@ -90,8 +90,9 @@ namespace JalmeVia
                     while (p1 >= 0 && url.IndexOf("}", p1) > p1)
                     {
                         string column = url.Substring(p1 + 1, url.IndexOf("}", p1) - p1 - 1);
-                        url = url.Replace("{" + column + "}", item[column] == null ? "" : item[column].ToString());
-                        p1 = url.IndexOf("{");
+                        string value = item[column] == null ? "" : item[column].ToString();
+                        url = url.Substring(0, p1) + value + url.Substring(p1 + column.Length + 2);
+                        p1 = url.IndexOf("{", p1 + value.Length);
                     }
                 }
                 else if (this.isDocumentLibrary)
@@ -109,7 +110,7 @@ namespace JalmeVia
 
                 if (this.trace)
                 {
-                    this.dmp += "<li>Item " + item.ID + ": " + title + " | " + url;
+                    this.dmp += "<li>Item " + item.ID + ": " + HttpUtility.HtmlEncode(title) + " | " + url;
                 }
 
                 // target
@@ -139,7 +140,7 @@ namespace JalmeVia
 
                 if (this.openLinkInDialog)
                 {
-                    href = "javascript:SP.UI.ModalDialog.showModalDialog({url:'" + href + "',title:'" + title.Replace("'", "\\'") + "'";
+                    href = "javascript:SP.UI.ModalDialog.showModalDialog({url:'" + href + "',title:'" + title.Replace("'", "\\'").Replace("\"", "&quot;") + "'";
                     if (!string.IsNullOrEmpty(this.popW))
                         href += ",width:" + this.popW;
                     if (!string.IsNullOrEmpty(this.popH))
@@ -152,7 +153,7 @@ namespace JalmeVia
 
                 if (this.isFilterProviderConnected)
                 {
-                    href = this.Page.ClientScript.GetPostBackClientHyperlink(this, "AELink_" + title);
+                    href = this.Page.ClientScript.GetPostBackClientHyperlink(this, "AELink_" + title).Replace("\"", "&quot;");
                     targetName = "";
                 }
 
@@ -176,6 +177,9 @@ namespace JalmeVia
                     continue;
                 }
 
+                // the title as page text
+                title = HttpUtility.HtmlEncode(title);
+
                 // look
                 string icon = this.GetIconUrl(item);
                 string iconWidth = this.iconSize;
@@ -196,11 +200,11 @@ namespace JalmeVia
 
                 string tooltip = "";
                 if (this.hasTooltipField && item["Tooltip"] != null)
-                    tooltip = item["Tooltip"].ToString();
+                    tooltip = HttpUtility.HtmlEncode(item["Tooltip"].ToString());
 
                 string notes = "";
                 if (this.myList.Fields.ContainsField(this.notesField) && item[this.notesField] != null)
-                    notes = item[this.notesField].ToString();
+                    notes = HttpUtility.HtmlEncode(item[this.notesField].ToString());
 
                 string label = title;
                 if (!string.IsNullOrEmpty(iconHtml))
@@ -247,7 +251,7 @@ namespace JalmeVia
                     }
                     else
                     {
-                        tip = " title=\"" + HttpUtility.HtmlAttributeEncode(tooltip) + "\"";
+                        tip = " title=\"" + tooltip + "\"";
                     }
                 }
 

@@ -492,7 +492,7 @@ namespace JalmeVia
 
             this.menuCSS = _MenuCSS;
             if (HttpContext.Current.Request.QueryString["menucss"] != null)
-                this.menuCSS = HttpContext.Current.Request.QueryString["menucss"];
+                this.menuCSS = HttpUtility.HtmlAttributeEncode(HttpContext.Current.Request.QueryString["menucss"]);
 
             this.menuItemCSS = _MenuItemCSS;
             if (HttpContext.Current.Request.QueryString["itemcss"] != null)
@@ -500,19 +500,19 @@ namespace JalmeVia
 
             this.menuFolderCSS = _MenuFolderCSS;
             if (HttpContext.Current.Request.QueryString["sectioncss"] != null)
-                this.menuFolderCSS = HttpContext.Current.Request.QueryString["sectioncss"];
+                this.menuFolderCSS = HttpUtility.HtmlAttributeEncode(HttpContext.Current.Request.QueryString["sectioncss"]);
 
             this.menuHeaderCSS = _MenuFolderCSS;
             if (HttpContext.Current.Request.QueryString["headercss"] != null)
-                this.menuHeaderCSS = HttpContext.Current.Request.QueryString["headercss"];
+                this.menuHeaderCSS = HttpUtility.HtmlAttributeEncode(HttpContext.Current.Request.QueryString["headercss"]);
 
             this.headerText = _HeaderText;
             if (HttpContext.Current.Request.QueryString["header"] != null)
-                this.headerText = HttpContext.Current.Request.QueryString["header"];
+                this.headerText = HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString["header"]);
 
             this.footerText = _FooterText;
             if (HttpContext.Current.Request.QueryString["footer"] != null)
-                this.footerText = HttpContext.Current.Request.QueryString["footer"];
+                this.footerText = HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString["footer"]);
 
             string sOptions = _Options;
             if (HttpContext.Current.Request.QueryString["options"] != null)
@@ -1001,7 +1001,7 @@ namespace JalmeVia
             this.hoverColor = this._HoverColor;
             if (!String.IsNullOrEmpty(HttpContext.Current.Request.QueryString["hovercolor"]))
             {
-                this.hoverColor = HttpContext.Current.Request.QueryString["hovercolor"];
+                this.hoverColor = HttpUtility.HtmlEncode(HttpContext.Current.Request.QueryString["hovercolor"]);
             }
 
 
@@ -1249,7 +1249,7 @@ namespace JalmeVia
 
                         if (trace)
                         {
-                            this.dmp += "<li>ListName=" + this.listName;
+                            this.dmp += "<li>ListName=" + HttpUtility.HtmlEncode(this.listName);
                         }
 
                         if (this.listName.Contains("/"))
@@ -1299,8 +1299,8 @@ namespace JalmeVia
                         string itemUrl = this.myList.DefaultViewUrl;
                         editItemURL = myWeb.Url + "/" + this.myList.Forms[PAGETYPE.PAGE_EDITFORM].Url;
 
-                        referrer = "&Source=" + HttpContext.Current.Request.Url.PathAndQuery;
-                        referrerUrl = HttpContext.Current.Request.Url.PathAndQuery.Replace("&", "%26");
+                        referrer = "&Source=" + HttpContext.Current.Request.Url.PathAndQuery.Replace("'", "%27");
+                        referrerUrl = HttpContext.Current.Request.Url.PathAndQuery.Replace("&", "%26").Replace("'", "%27");
 
                         if (!this.myList.Fields.ContainsField(this._URLField) && !this.usesDetailView && !this.usesTargetTemplate)
                         {
@@ -1355,7 +1355,7 @@ namespace JalmeVia
                             {
                                 if (trace)
                                 {
-                                    this.dmp += "<li>ViewName=" + viewName;
+                                    this.dmp += "<li>ViewName=" + HttpUtility.HtmlEncode(viewName);
                                 }
 
                                 SPView view = this.myList.Views[viewName];
@@ -1461,7 +1461,7 @@ namespace JalmeVia
                             }
                             catch (Exception unErr)
                             {
-                                this.lit += "<br>Sharepoint View not found: " + viewName;
+                                this.lit += "<br>Sharepoint View not found: " + HttpUtility.HtmlEncode(viewName);
                                 this.dmp += "<li>" + unErr.Message;
 
                                 return;
@@ -1551,9 +1551,9 @@ namespace JalmeVia
 
                         if (!string.IsNullOrEmpty(this.menuItemCSS))
                         {
-                            this.cellStyle = " style='" + this.menuItemCSS;
+                            this.cellStyle = " style='" + HttpUtility.HtmlAttributeEncode(this.menuItemCSS);
 
-                            string iCSS1 = this.menuItemCSS + ";";
+                            string iCSS1 = HttpUtility.HtmlAttributeEncode(this.menuItemCSS) + ";";
                             string[] iCssArr = iCSS1.Split(';');
                             int ica;
                             for (ica = 0; ica < iCssArr.Length; ica++)
@@ -2225,7 +2225,7 @@ namespace JalmeVia
                     }
                     catch (Exception eList)
                     {
-                        this.lit = "<br>Sharepoint List not found:" + this.listName + "<br>" + eList.Message;
+                        this.lit = "<br>Sharepoint List not found:" + HttpUtility.HtmlEncode(this.listName) + "<br>" + HttpUtility.HtmlEncode(eList.Message);
                         this.dmp += "<li>" + eList.StackTrace;
                     }
 
@@ -2235,18 +2235,21 @@ namespace JalmeVia
                     this.lit = "No Sharepoint List defined!";
                 }
 
-
-                if (!String.IsNullOrEmpty(this.siteName))
-                {
-                    if (siteIsDifferent)
-                        site.Dispose();
-                    myWeb.Dispose();
-                }
             }
             catch (Exception eSite)
             {
-                this.lit = "<br>Site not found:" + this.siteName;
-                this.dmp += "<li>Site not found:" + eSite.Message;
+                this.lit = "<br>Site not found:" + HttpUtility.HtmlEncode(this.siteName);
+                this.dmp += "<li>Site not found:" + HttpUtility.HtmlEncode(eSite.Message);
+            }
+            finally
+            {
+                if (!String.IsNullOrEmpty(this.siteName))
+                {
+                    if (siteIsDifferent && site != null)
+                        site.Dispose();
+                    if (myWeb != null)
+                        myWeb.Dispose();
+                }
             }
 
         }
@@ -2600,11 +2603,11 @@ namespace JalmeVia
 
             if (this.isSPFx)
             {
-                string aeid = HttpContext.Current.Request.QueryString["ifr"];
+                string aeid = HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.QueryString["ifr"]);
                 string ih = "";
                 if (HttpContext.Current.Request.QueryString["ih"] != null)
                 {
-                    ih = HttpContext.Current.Request.QueryString["ih"];
+                    ih = HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.QueryString["ih"]);
                 }
                 string ifrScript = "<script type=\"text/javascript\">\n";
                 ifrScript += "var ifrHeight = document.getElementById('" + this.ClientID + "').scrollHeight;\n";
@@ -2621,7 +2624,7 @@ namespace JalmeVia
                 ifrScript += "  window.location.href = url;\n";
                 ifrScript += "};\n";
                 ifrScript += "function AENARefreshCallbackModal(dialogResult, returnValue) {\n";
-                ifrScript += "  location.href = '" + HttpContext.Current.Request.RawUrl + "';\n";
+                ifrScript += "  location.href = '" + HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.RawUrl) + "';\n";
                 ifrScript += "};\n";
                 ifrScript += "function openModal(url,tit) {\n";
                 ifrScript += "  window.parent.document.getElementById('AEIF_" + aeid + "').height=750;\n";
