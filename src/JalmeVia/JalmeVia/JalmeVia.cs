@@ -78,7 +78,7 @@ namespace JalmeVia
         private string extraFormat = "";
         private string menuTemplate = "";
         private string viewOrder = "";
-        private string viewCamel = "";
+        private string viewCaml = "";
         private string defaultBGcolor = "";
         private string customCaml = "";
         private string viewScope = "";
@@ -828,7 +828,7 @@ namespace JalmeVia
 
             if (this.menuLayout == Layouts.DropdownBox)
             {
-                bool flag = false;
+                bool headerOpened = false;
                 if (!String.IsNullOrEmpty(this.headerText))
                 {
                     string[] hs = this.headerText.Split('|');
@@ -838,7 +838,7 @@ namespace JalmeVia
                     if (!String.IsNullOrEmpty(hs[0]))
                     {
                         this.Controls.Add(new LiteralControl("<div style='" + this.menuCSS + "'>" + hs[0]));
-                        flag = true;
+                        headerOpened = true;
                     }
                 }
 
@@ -857,7 +857,7 @@ namespace JalmeVia
                 // Add the ListControl to the page.
                 this.Controls.Add(linkCombo);
 
-                if (flag)
+                if (headerOpened)
                     this.Controls.Add(new LiteralControl("</div>"));
             }
             else if (this.menuLayout == Layouts.FlyoutMenu)
@@ -1386,7 +1386,7 @@ namespace JalmeVia
                                 }
 
                                 viewQuery = view.Query;
-                                this.viewCamel = viewQuery;
+                                this.viewCaml = viewQuery;
                                 if (this.trace)
                                 {
                                     this.dmp += "<li>View CAML=" + viewQuery.Replace("<", "&lt;").Replace(">", "&gt;");
@@ -1423,20 +1423,20 @@ namespace JalmeVia
                                 {
                                     if (listType == 103 && this.URLField == "URL")
                                     {
-                                        bool flag = false;
-                                        foreach (string iflag in view.ViewFields)
+                                        bool hasUrlField = false;
+                                        foreach (string viewField in view.ViewFields)
                                         {
                                             if (trace)
                                             {
-                                                dmp += "<li>View field=" + iflag;
+                                                dmp += "<li>View field=" + viewField;
                                             }
-                                            if (iflag == "URL")
+                                            if (viewField == "URL")
                                             {
-                                                flag = true;
+                                                hasUrlField = true;
                                             }
                                         }
 
-                                        if (!flag)
+                                        if (!hasUrlField)
                                         {
                                             view.ViewFields.Add("URL");
                                             myWeb.AllowUnsafeUpdates = true;
@@ -1739,8 +1739,8 @@ namespace JalmeVia
 
                                             SPQuery viewItemsQuery = new SPQuery();
                                             viewItemsQuery.Query = view.Query;
-                                            SPListItemCollection items2 = this.myList.GetItems(viewItemsQuery);
-                                            ProcessItems(items2, true);
+                                            SPListItemCollection viewItems = this.myList.GetItems(viewItemsQuery);
+                                            ProcessItems(viewItems, true);
 
                                             if (this.menuLayout == Layouts.FlyoutMenu || this.menuLayout == Layouts.DropdownMenu)
                                             {
@@ -1761,15 +1761,15 @@ namespace JalmeVia
                                 try
                                 {
                                     string oldcol = "$$niente";
-                                    foreach (SPListItem item2 in items)
+                                    foreach (SPListItem item in items)
                                     {
                                         if (this.trace)
-                                            this.dmp += "<li style='border-top:2px solid gray'><b>SECTION:" + item2.ID + "</b>";
+                                            this.dmp += "<li style='border-top:2px solid gray'><b>SECTION:" + item.ID + "</b>";
                                         bool isEmpty = false;
                                         string actCol = "";
-                                        if (item2[this.hierarchyColumn] != null)
+                                        if (item[this.hierarchyColumn] != null)
                                         {
-                                            actCol = item2[this.hierarchyColumn].ToString();
+                                            actCol = item[this.hierarchyColumn].ToString();
                                         }
                                         else
                                             isEmpty = true;
@@ -1789,9 +1789,9 @@ namespace JalmeVia
                                                 }
                                                 else
                                                 {
-                                                    if (this.hasTitleField && item2[this._TitleField] != null)
+                                                    if (this.hasTitleField && item[this._TitleField] != null)
                                                     {
-                                                        columnValue = item2[this._TitleField].ToString();
+                                                        columnValue = item[this._TitleField].ToString();
                                                     }
                                                 }
 
@@ -1814,7 +1814,7 @@ namespace JalmeVia
                                                     string iconUrl = "";
                                                     try
                                                     {
-                                                        iconUrl = this.GetIconUrl(item2);
+                                                        iconUrl = this.GetIconUrl(item);
 
                                                         iconUrl = "<img class=AEIcon src='" + iconUrl + "'>";
                                                     }
@@ -1830,9 +1830,9 @@ namespace JalmeVia
                                                     string hIcon = "";
                                                     if (this.trace)
                                                         this.dmp += "|FolderIcon=" + useFolderIcons;
-                                                    if (useFolderIcons && item2[this.folderIconColumn] != null)
+                                                    if (useFolderIcons && item[this.folderIconColumn] != null)
                                                     {
-                                                        hIcon = item2[this.folderIconColumn].ToString();
+                                                        hIcon = item[this.folderIconColumn].ToString();
                                                         if (this.trace)
                                                             this.dmp += "=" + hIcon;
                                                         int p1 = hIcon.IndexOf(",");
@@ -2003,7 +2003,7 @@ namespace JalmeVia
                                                                     }
                                                                 }
 
-                                                                bool flag = this.openNewWindow;
+                                                                bool newWindow = this.openNewWindow;
 
                                                                 try
                                                                 {
@@ -2014,7 +2014,7 @@ namespace JalmeVia
                                                                             this.dmp += "<br>New Window Column=";
                                                                         }
 
-                                                                        flag = false;
+                                                                        newWindow = false;
 
                                                                         if (folder["Open link in new window"] != null)
                                                                         {
@@ -2022,12 +2022,12 @@ namespace JalmeVia
                                                                             {
                                                                                 this.dmp += ":" + folder["Open link in new window"].ToString();
                                                                             }
-                                                                            flag = (bool)folder["Open link in new window"];
+                                                                            newWindow = (bool)folder["Open link in new window"];
                                                                         }
 
                                                                         if (trace)
                                                                         {
-                                                                            this.dmp += flag;
+                                                                            this.dmp += newWindow;
                                                                         }
                                                                     }
                                                                 }
@@ -2036,7 +2036,7 @@ namespace JalmeVia
                                                                     this.dmp += "<li>'Open link in new window' column error:" + e3.Message + "<br>" + e3.StackTrace;
                                                                 }
 
-                                                                if (flag)
+                                                                if (newWindow)
                                                                     ftarget = " target=_blank";
                                                             }
                                                         }
@@ -2254,12 +2254,12 @@ namespace JalmeVia
 
         }
 
-        private string GetIconUrl(SPListItem item2)
+        private string GetIconUrl(SPListItem item)
         {
             string iconUrl = "";
-            if (hasIconField && item2[this.iconColumn] != null)
+            if (hasIconField && item[this.iconColumn] != null)
             {
-                iconUrl = item2[this.iconColumn].ToString();
+                iconUrl = item[this.iconColumn].ToString();
                 int p1 = iconUrl.IndexOf(",");
                 if (p1 >= 0)
                 {
@@ -2268,9 +2268,9 @@ namespace JalmeVia
             }
             else if (this.hasAttachField)
             {
-                foreach (String attachment in item2.Attachments)
+                foreach (String attachment in item.Attachments)
                 {
-                    iconUrl = item2.Attachments.UrlPrefix + attachment;
+                    iconUrl = item.Attachments.UrlPrefix + attachment;
                     break;
                 }
             }
