@@ -97,7 +97,7 @@ namespace JalmeVia
         private int folderIndent = 12;
         private string userLocale = "";
         private string localeTitleField = "";
-        private System.Collections.ArrayList Filters = new System.Collections.ArrayList();
+        private ArrayList Filters = new ArrayList();
         private string[] filterConnectionValues = new string[9];
         private string[] filterConnectionColumn = new string[9];
         private string backgroundSize = "cover";
@@ -425,7 +425,7 @@ namespace JalmeVia
                 int i;
                 for (i = 1; i <= 9; i++)
                 {
-                    listConParams.Add(new ConsumerParameter("Filter Value {" + i + "}",
+                    listConParams.Add(new ConsumerParameter(FilterNamePrefix + "{" + i + "}",
                                   ConsumerParameterCapabilities.SupportsAllValue |
                                   ConsumerParameterCapabilities.SupportsEmptyValue |
                                   ConsumerParameterCapabilities.SupportsMultipleValues));
@@ -964,14 +964,10 @@ namespace JalmeVia
             if (this.curlyCorners)
             {
                 string jqueryUrl = "https://ajax.googleapis.com/ajax/libs/jquery/1.8.2/jquery.min.js";
-                bool bAddJquery = true;
                 if (!this.Page.ClientScript.IsClientScriptBlockRegistered(jqueryUrl))
                 {
-                    if (bAddJquery)
-                    {
-                        string jScript = string.Format("<script language='javascript' src='{0}'></script>", jqueryUrl);
-                        this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), jqueryUrl, jScript);
-                    }
+                    string jScript = string.Format("<script language='javascript' src='{0}'></script>", jqueryUrl);
+                    this.Page.ClientScript.RegisterClientScriptBlock(this.GetType(), jqueryUrl, jScript);
                 }
 
                 string cornerUrl = this.imagePath + "JalmeVia/jquery.corner.js";
@@ -1278,7 +1274,7 @@ namespace JalmeVia
                             this.dmp += "<li>List Type=" + listType;
                         }
 
-                        this.isDocumentLibrary = (listType == 101);
+                        this.isDocumentLibrary = (this.myList.BaseTemplate == SPListTemplateType.DocumentLibrary);
 
                         this.hasGroupField = this.myList.Fields.ContainsField(this.groupColumn);
                         this.hasColorField = this.colorFieldEnabled && this.myList.Fields.ContainsField("Color");
@@ -1411,17 +1407,13 @@ namespace JalmeVia
                                     viewQuery = viewQuery.Substring(p1 + 7, p2 - p1 - 7);
                                     if (this.trace)
                                     {
-                                        string s = viewQuery.Replace(">", "&gt;");
-                                        if (this.trace)
-                                        {
-                                            this.dmp += "<br>View CAML WHERE=" + s.Replace("<", "&lt;");
-                                        }
+                                        this.dmp += "<br>View CAML WHERE=" + viewQuery.Replace(">", "&gt;").Replace("<", "&lt;");
                                     }
                                 }
 
                                 if (view.Scope == SPViewScope.FilesOnly || view.Scope == SPViewScope.Recursive)
                                 {
-                                    if (listType == 103 && this.URLField == "URL")
+                                    if (this.myList.BaseTemplate == SPListTemplateType.Links && this.URLField == "URL")
                                     {
                                         bool hasUrlField = false;
                                         foreach (string viewField in view.ViewFields)
@@ -1842,10 +1834,8 @@ namespace JalmeVia
                                                         }
                                                     }
 
-                                                    string hUrl = "#";
-                                                    string hTarget = "";
                                                     this.lit += "<li id='AELinkMainMenu' class='sub'>";
-                                                    this.lit += "<a href='" + hUrl + "'" + hTarget + ">";
+                                                    this.lit += "<a href='#'>";
                                                     if (!String.IsNullOrEmpty(hIcon))
                                                     {
                                                         this.lit += "<img src='" + hIcon + "' border=0" + this.iconSize + " />&nbsp;";
@@ -2302,7 +2292,7 @@ namespace JalmeVia
 
                     for (int i = 0; i < groupCollection.Count; i++)
                     {
-                        SPFieldUserValue thisGroupMember = groupCollection[i] as SPFieldUserValue;
+                        SPFieldUserValue thisGroupMember = groupCollection[i];
 
                         if (this.trace)
                         {
